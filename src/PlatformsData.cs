@@ -43,9 +43,9 @@ public class PlatformsData
     public void Set(string simplifiedDatas, float amplitudeHorizontal, float amplitudeVertical)
     {
         string[] data = simplifiedDatas.Replace(',', '.').Split(' ');
-        float a = GlobalFunctions.Parse<float>(data[0]);
-        float x = GlobalFunctions.Parse<float>(data[1]);
-        float y = GlobalFunctions.Parse<float>(data[2]);
+        float a = KFORCE_GetDataFlow.Parse<float>(data[0]);
+        float x = KFORCE_GetDataFlow.Parse<float>(data[1]);
+        float y = KFORCE_GetDataFlow.Parse<float>(data[2]);
 
         // Scales x and y to about [-1,1] against half the amplitude: with amplitudeHorizontal 200
         // and x 50, dx is 0.5.
