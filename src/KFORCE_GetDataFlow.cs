@@ -444,7 +444,7 @@ public class KFORCE_GetDataFlow : MonoBehaviour
 
 	public void Tare()
 	{
-		_tare = 0;
+		_tare = 10;
 	}
 
 	/// <summary>
