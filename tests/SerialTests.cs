@@ -116,11 +116,10 @@ public class SerialTests : SceneTest
 	public void SimpleProtocolUsesEachChannelsCoefficient()
 	{
 		Environment.SetEnvironmentVariable("SERIAL_PLATES", "COM3=PLATE-L");
-		PlatformData plate = null;
 		PlatformPanel panel = Scenes.Panel();
 		PlayerLoop.Step();
 		KFORCE_LocalizePlatform.instance.SearchForPlatformSerialPorts();
-		plate = panel.KF_platform.platformData;
+		PlatformData plate = panel.KF_platform.platformData;
 		Assert.True(RunUntil(() => plate.GetStatus() == PlatformData.Status.READING));
 		Run(0.3);
 
