@@ -383,7 +383,8 @@ public class PlatformsData
         Vector2 rightRearPosition = new Vector2( rightRearPositionX, -positionY );
 
         // Calculate position front
-        Vector2 frontPosition = ( new Vector2( leftFrontPositionX, positionY ) * GetPlatformLeft().GetWeightFront()
+        // With no front weight at all the front point is the middle of the front (it weighs 0).
+        Vector2 frontPosition = GetWeightFront() == 0 ? new Vector2( 0, positionY ) : ( new Vector2( leftFrontPositionX, positionY ) * GetPlatformLeft().GetWeightFront()
             + new Vector2( rightFrontPositionX, positionY ) * GetPlatformRight().GetWeightFront() )
             / GetWeightFront();
 

@@ -42,6 +42,11 @@ public class DataTests : SceneTest
 		_left.Set(1, 0, 20, 20);
 		Near(-45.6148f, -75.7623f, _both.GetCenterOfMassTriangularAbsolute());
 
+		// With nothing on any front sensor, the centre is that of the rear points, not NaN.
+		_left.Set(0, 0, 30, 10);
+		_right.Set(0, 0, 5, 5);
+		Near(-104.5f, -118.5f, _both.GetCenterOfMassTriangularAbsolute());
+
 		// Under 2 kg in all, every centre is zero.
 		_left.Set(0.5f, 0.5f, 0.5f, 0);
 		_right.Set(0, 0, 0, 0);
