@@ -430,8 +430,7 @@ public class KFORCE_GetDataFlow : MonoBehaviour
 				platformData.SetStatus(PlatformData.Status.SEARCHING);
 				status = "Searching";
 
-				// This also matches while the index is -1 and so indexes the array with -1.
-				if (localizePlatform.resultsPortName.Length > portNameFromResultIndex && localizePlatform.resultsPortName[portNameFromResultIndex] != string.Empty)
+				if (portNameFromResultIndex >= 0 && localizePlatform.resultsPortName.Length > portNameFromResultIndex && localizePlatform.resultsPortName[portNameFromResultIndex] != string.Empty)
 				{
 					status = "Founded on COM port : " + localizePlatform.resultsPortName[portNameFromResultIndex];
 					platformData.SetStatus(PlatformData.Status.CONNECTED);

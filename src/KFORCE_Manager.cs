@@ -170,6 +170,7 @@ public class KFORCE_Manager : KFORCE_PreManager
 
 		if (_coroutine != null)
 			StopCoroutine(_coroutine);
+		_coroutine = null;
 	}
 
 	public int GetSmoothValue()

@@ -193,13 +193,12 @@ public class KFORCE_SimplifiedManager : KFORCE_PreManager {
     if (!canOpenPort){
 
 
-      // Otherwise probes every listed port on its own thread, numbered by array position rather
-      // than by the port name.
+      // Otherwise probes every listed port on its own thread, numbered as in its name (COM3 is 3).
       Thread[] threads = new Thread[ports.Length];
 
       for ( int i = 0; i < threads.Length; i++ )
       {
-        int threadIndex = i;
+        int threadIndex = int.Parse( ports[i].Substring( 3 ) );
         threads[i] = new Thread( () => ThreadSearchingCOMPort( threadIndex ) );
         threads[i].Start();
       }

@@ -151,13 +151,14 @@ public class PlatformData
 	}
 
 	/// <summary>
-	/// side must be non-empty; side[0] throws on the default "".
+	/// side is capitalised in the English labels; the default "" gives no side.
 	/// </summary>
 	public string ToString(string side = "")
 	{
+		string title = side.Length > 0 ? side[0].ToString().ToUpper() + side.Substring(1, side.Length - 1).ToLower() : side;
 		string tot = GlobalFunctions.Localize("Poids total " + side.ToLower(), "Total " + side.ToLower() + " weight");
-		string front = GlobalFunctions.Localize("Poids avant " + side.ToLower(), side[0].ToString().ToUpper() + side.Substring(1, side.Length - 1).ToLower() + "Front " + " weight");
-		string back = GlobalFunctions.Localize("Poids arrière " + side.ToLower(), side[0].ToString().ToUpper() + side.Substring(1, side.Length - 1).ToLower() + "Rear " + " weight");
+		string front = GlobalFunctions.Localize("Poids avant " + side.ToLower(), title + "Front " + " weight");
+		string back = GlobalFunctions.Localize("Poids arrière " + side.ToLower(), title + "Rear " + " weight");
 
 		return tot + " :\n" +
 			GetWeightTotal() + "kg\n\n" +

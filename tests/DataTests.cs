@@ -33,6 +33,8 @@ public class DataTests : SceneTest
 		Near(-81.875f, 29.625f, _both.GetCenterOfMassTriangularAbsolute());
 		Near(-0.38081f, 0.18231f, _both.GetCenterOfMassTriangularRelative());
 		Near(-0.46786f, 0.25f, _both.GetCenterOfMassTriangularRelativeSensor());
+		Assert.Equal("Total left weight :\n60kg\n\nLeftFront  weight :\n40kg\n\nLeftRear  weight :\n20kg", _left.ToString("LEFT"));
+		Assert.Equal("Total  weight :\n60kg\n\nFront  weight :\n40kg\n\nRear  weight :\n20kg", _left.ToString(""));
 	}
 
 	[Fact]

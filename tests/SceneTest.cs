@@ -51,6 +51,25 @@ public abstract class SceneTest : IDisposable
 		return true;
 	}
 
+	/// <summary>
+	/// What the scripts print while run runs.
+	/// </summary>
+	protected static string Logged(Action run)
+	{
+		StringWriter log = new StringWriter();
+		TextWriter console = Console.Out;
+		Console.SetOut(log);
+		try
+		{
+			run();
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+		return log.ToString();
+	}
+
 	protected static void Run(double seconds)
 	{
 		RunUntil(() => false, seconds);

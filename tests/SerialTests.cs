@@ -110,6 +110,12 @@ public class SerialTests : SceneTest
 		Assert.Equal(PlatformData.Status.DISCONNECTED, Plate(0).GetStatus());
 		Assert.Equal(PlatformData.Status.DISCONNECTED, Plate(1).GetStatus());
 		Assert.Equal(0f, Manager.GetWeight());
+
+		// Stopped during its start, the manager starts again when asked.
+		Manager.PlateformsInitialisation();
+		Manager.Stop();
+		Manager.PlateformsInitialisation();
+		Assert.True(RunUntil(() => Manager.GetStatus() == PlatformData.Status.READING));
 	}
 
 	[Fact]
@@ -117,8 +123,16 @@ public class SerialTests : SceneTest
 	{
 		Environment.SetEnvironmentVariable("SERIAL_PLATES", "COM3=PLATE-L");
 		PlatformPanel panel = Scenes.Panel();
+		KFORCE_GetDataFlow fixedPort = new GameObject().AddComponent<KFORCE_GetDataFlow>();
 		PlayerLoop.Step();
-		KFORCE_LocalizePlatform.instance.SearchForPlatformSerialPorts();
+		string log = Logged(() =>
+		{
+			KFORCE_LocalizePlatform.instance.SearchForPlatformSerialPorts();
+			PlayerLoop.Step();
+		});
+		// A plate with no result index only shows the search.
+		Assert.Equal("Searching", fixedPort.status);
+		Assert.DoesNotContain("Exception", log);
 		PlatformData plate = panel.KF_platform.platformData;
 		Assert.True(RunUntil(() => plate.GetStatus() == PlatformData.Status.READING));
 		Run(0.3);
@@ -130,26 +144,24 @@ public class SerialTests : SceneTest
 		Assert.Equal(6f, plate.GetWeightRearLeft(), 0.02f);
 	}
 
-	[Fact]
-	public void SimplifiedManagerReadsItsPort()
+	/// <summary>
+	/// Its given port, or with none the listed ports it probes, answer the plate's name.
+	/// </summary>
+	[Theory]
+	[InlineData(3)]
+	[InlineData(-1)]
+	public void SimplifiedManagerReadsItsPort(int portIndex)
 	{
 		Environment.SetEnvironmentVariable("SERIAL_PLATES", "COM3=PLATE-L");
-		StringWriter log = new StringWriter();
-		TextWriter console = Console.Out;
-		Console.SetOut(log);
-		try
+		string log = Logged(() =>
 		{
-			Scenes.Simplified(3);
+			Scenes.Simplified(portIndex);
 			PlayerLoop.Step();
 			KFORCE_PreManager.instance.PlateformsInitialisation();
 			Run(1);
-		}
-		finally
-		{
-			Console.SetOut(console);
-		}
+		});
 		string answer = string.Empty;
-		foreach (Match m in Regex.Matches(log.ToString(), @"DATA Recived \(COM3\) : \w\w \(\d+ : '(.)'\)"))
+		foreach (Match m in Regex.Matches(log, @"DATA Recived \(COM3\) : \w\w \(\d+ : '(.)'\)"))
 			answer += m.Groups[1].Value;
 		Assert.Equal("PLATE-L", answer);
 	}
