@@ -163,7 +163,7 @@ public class KFORCE_GetDataFlow : MonoBehaviour
 							baseline_2 = tempVertical;
 						}
 						if (_tare >= 0)
-							_tare--;
+							Interlocked.Decrement(ref _tare);
 
 						// The mass is clamped at 0 so a reading above the baseline never gives a
 						// negative weight.
@@ -322,7 +322,7 @@ public class KFORCE_GetDataFlow : MonoBehaviour
 								_baseline_rr = GlobalFunctions.FloatListAverage(list_rr);
 							}
 							if (_tare >= 0)
-								_tare--;
+								Interlocked.Decrement(ref _tare);
 
 							// Uses the absolute deviation, so load in either direction counts as
 							// positive weight. For example, baseline 500000 and reading 480000

@@ -198,8 +198,9 @@ public class KFORCE_LocalizePlatform : MonoBehaviour
 		string prefix = @"\\.\"; // Access device on windows > 7
 		string currentPort = prefix + portName;
 
-		// Guards against probing the same port twice; the list is shared between threads without a
+		// Guards against probing the same port twice; the list is shared between threads, hence the
 		// lock.
+		lock (_currentThreadedPorts)
 		if (_currentThreadedPorts.Contains(portName))
 		{
 			return;
@@ -309,10 +310,12 @@ public class KFORCE_LocalizePlatform : MonoBehaviour
 			if (verbose)
 				UnityEngine.Debug.LogException(e);
 		}
-
-		if (serialPort != null)
-			if (serialPort.IsOpen)
-				serialPort.Close();
+		finally
+		{
+			if (serialPort != null)
+				if (serialPort.IsOpen)
+					serialPort.Close();
+		}
 		UnityEngine.Debug.Log("Close searching thread (" + index + "): " + portName);
 	}
 

@@ -343,9 +343,11 @@ public class KFORCE_SimplifiedManager : KFORCE_PreManager {
       Debug.Log( "Catch exception on reading thread :" );
       Debug.LogException( e );
     }
-
-    CloseThreadedSerialPort(_serialPort);
-    _isReading = false;
+    finally
+    {
+      CloseThreadedSerialPort(_serialPort);
+      _isReading = false;
+    }
   }
 
   /// <summary>

@@ -500,13 +500,13 @@ public class PlatformsData
             // Do the calcul
             centerOfMass = MovingArithmeticAverage( _previousDatas, smooth );
 
-            // Remove elements more than 2 times the smooth value
-            while (_previousDatas.Count > smooth * 2)
-            {
-                _previousDatas.RemoveAt( 0 );
-            }
-
             currentSmoothValue = centerOfMass;
+        }
+
+        // Remove elements more than 2 times the smooth value (at least 2)
+        while ( _previousDatas.Count > Mathf.Max( smooth, 1 ) * 2 )
+        {
+            _previousDatas.RemoveAt( 0 );
         }
     }
 
@@ -533,13 +533,13 @@ public class PlatformsData
             // Do the calcul
             data = MovingArithmeticAverage( _previousDatas, smooth );
 
-            // Remove elements more than 2 times the smooth value
-            while ( _previousDatas.Count > smooth * 2 )
-            {
-                _previousDatas.RemoveAt( 0 );
-            }
-
             currentSmoothValue = data;
+        }
+
+        // Remove elements more than 2 times the smooth value (at least 2)
+        while ( _previousDatas.Count > Mathf.Max( smooth, 1 ) * 2 )
+        {
+            _previousDatas.RemoveAt( 0 );
         }
 
     }
