@@ -265,7 +265,7 @@ public class KFORCE_SimplifiedManager : KFORCE_PreManager {
     try
     {
       // The 0x08 byte is sent once after opening, before any reading.
-      SendMessageToPort( _serialPort, ( byte )0x08 );
+      SendMessageToPort( _serialPort, 0x08 );
 
       String message = String.Empty;
       // ReadByte throws after the 2000 ms timeout, which ends the loop through the catch below.
@@ -325,7 +325,7 @@ public class KFORCE_SimplifiedManager : KFORCE_PreManager {
     try
     {
 
-      SendMessageToPort( _serialPort, ( byte )0x08 );
+      SendMessageToPort( _serialPort, 0x08 );
 
       while ( _serialPort.IsOpen && _forceAbortingThread == false )
       {
@@ -367,7 +367,7 @@ public class KFORCE_SimplifiedManager : KFORCE_PreManager {
   {
     // The 0x10 byte is written before closing while the port is still open.
     if ( serialPort.IsOpen ){
-      SendMessageToPort( serialPort, ( byte )0x10 );
+      SendMessageToPort( serialPort, 0x10 );
     }
     
     if ( serialPort != null && serialPort.IsOpen )
